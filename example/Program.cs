@@ -1,7 +1,6 @@
 using System;
 using System.Security.Cryptography;
 using System.Text;
-using LanveNo.CryptoHashProvider;
 
 namespace LanveNo.CryptoHashProvider.Example {
 	static class Program {
