@@ -138,6 +138,13 @@ namespace LanveNo.CryptoHashProvider {
 				crs.Padding = value;
 			}
 		}
+
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing)
+				crs.Dispose();
+			base.Dispose(disposing);
+		}
 	}
 
 	public class HashedCryptoTransform : ICryptoTransform 
@@ -218,6 +225,8 @@ namespace LanveNo.CryptoHashProvider {
 			using (SHA256Managed sha = new SHA256Managed())
 			{
 				int hashSize = sha.HashSize/8;
+				if (_ms.Length < hashSize)
+					throw new InvalidHashException();
 				byte[] incomingHash = _ms.GetBuffer().SubArray((int)_ms.Length - hashSize, hashSize);
 
 				_ms.Seek(-hashSize, SeekOrigin.End);
