@@ -157,7 +157,7 @@ namespace LanveNo.CryptoHashProvider {
 		void RecycleMemorystream(byte[] bytes = null) {
 			var len = _ms.Length;
 			for (int i = 0; i < len; i++) {
-				_ms.WriteByte((byte) 0);
+				_ms.WriteByte(0);
 			}
 			_ms.Clear();
 			_ms.Dispose();
