@@ -238,9 +238,7 @@ namespace LanveNo.CryptoHashProvider {
 				if (!Config.CompareTo(actualHash, incomingHash))
 					throw new InvalidHashException();
 
-				byte[] innerData = _innerCryptoTransForm.TransformFinalBlock(_ms.GetBuffer(), 0, (int) _ms.Length - _hashSecret.Length);
-
-				return innerData;
+				return _innerCryptoTransForm.TransformFinalBlock(_ms.GetBuffer(), 0, (int) _ms.Length - _hashSecret.Length);
 			}
 		}
 
@@ -254,8 +252,7 @@ namespace LanveNo.CryptoHashProvider {
 				long dataLen = _ms.Length;
 
 				_ms.Write(_hashSecret, 0, _hashSecret.Length);
-                byte[] tmpbuf = _ms.GetBuffer();
-                byte[] calcbuf = sha.ComputeHash(tmpbuf, 0, (int) _ms.Length);
+				byte[] calcbuf = sha.ComputeHash(_ms.GetBuffer(), 0, (int) _ms.Length);
 				_ms.Seek(dataLen, SeekOrigin.Begin);
 				_ms.SetLength(dataLen);
 				_ms.Write(calcbuf, 0, calcbuf.Length);
